@@ -201,10 +201,11 @@ internal sealed class MainForm : Form
         Region = max ? null : Region.FromHrgn(Native.CreateRoundRectRgn(0, 0, Width + 1, Height + 1, S(36), S(36)));
     }
     /// <summary>
-    /// Scales a 96-dpi length to this window's dpi. Math.Round rounds halves to even: 5 at 144 dpi
-    /// is 7.5, which becomes 8, and 36 becomes 54.
+    /// Scales a 96-dpi length to the screen's dpi (Mono's WinForms has no Control.DeviceDpi).
+    /// Math.Round rounds halves to even: 5 at 144 dpi is 7.5, which becomes 8, and 36 becomes 54.
     /// </summary>
-    private int S(int v) => (int)Math.Round(v * DeviceDpi / 96.0);
+    internal static int S(int v) => (int)Math.Round(v * Dpi / 96.0);
+    private static readonly float Dpi = Graphics.FromHwnd(IntPtr.Zero).DpiX;
 
     private void WindowAction(string a)
     {
@@ -782,13 +783,13 @@ internal sealed class MainForm : Form
         using var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true);
         if (k == null) return;
         // The quoted path survives spaces in the install folder; --tray starts the app hidden.
-        if (on) k.SetValue("HowsMyDay", $"\"{Environment.ProcessPath}\" --tray");
+        if (on) k.SetValue("HowsMyDay", $"\"{Application.ExecutablePath}\" --tray");
         else k.DeleteValue("HowsMyDay", false);
     }
 
     private static Icon AppIcon()
     {
-        try { return Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application; }
+        try { return Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application; }
         catch { return SystemIcons.Application; }
     }
 }

@@ -8,7 +8,7 @@ namespace HowsMyDay.Desktop;
 // touches it - the new one takes over after a restart.
 sealed class Updater
 {
-    static string Folder => Path.Combine(DesktopSettings.Dir, "update");
+    internal static string Folder => Path.Combine(DesktopSettings.Dir, "update");
     static readonly HttpClient http = new(DesktopSettings.SiteHandler())
     {
         Timeout = TimeSpan.FromMinutes(10),
@@ -88,13 +88,13 @@ sealed class Updater
             res.EnsureSuccessStatusCode();
             // The header wins over the published size; either may be missing, leaving total at 0.
             var total = res.Content.Headers.ContentLength ?? l.size;
-            await using var src = await res.Content.ReadAsStreamAsync();
-            await using var dst = File.Create(part);
+            using var src = await res.Content.ReadAsStreamAsync();
+            using var dst = File.Create(part);
             var buf = new byte[80 * 1024];
             long got = 0; int last = -1, n;
-            while ((n = await src.ReadAsync(buf)) > 0)
+            while ((n = await src.ReadAsync(buf, 0, buf.Length)) > 0)
             {
-                await dst.WriteAsync(buf.AsMemory(0, n));
+                await dst.WriteAsync(buf, 0, n);
                 got += n;
                 // Without a Content-Length header and with size 0, progress stays at 0 until the
                 // final 100.
@@ -110,7 +110,8 @@ sealed class Updater
         if (!Verify(part, l, v)) { try { File.Delete(part); } catch {} throw new InvalidDataException("The download did not match (checksum or version). It will try again later."); }
         // The rename happens only after verification, so a finished exe name always means a
         // checked file.
-        File.Move(part, file, true);
+        File.Delete(file);
+        File.Move(part, file);
         ReadyFile = file; Progress = 100;
         DesktopSettings.Log("update: " + l.version + " downloaded and checked");
         Set(Phase.Ready);
@@ -123,7 +124,7 @@ sealed class Updater
         {
             // A missing checksum rejects the file outright rather than skipping the hash test.
             if (string.IsNullOrEmpty(l.sha256)) return false;
-            string h; using (var fs = File.OpenRead(file)) h = Convert.ToHexString(SHA256.HashData(fs));
+            string h; using (var fs = File.OpenRead(file)) using (var sha = SHA256.Create()) h = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
             if (!h.Equals(l.sha256, StringComparison.OrdinalIgnoreCase)) return false;
             var info = FileVersionInfo.GetVersionInfo(file);
             // The file version must equal the advertised one exactly, so a build that merely
@@ -158,7 +159,7 @@ sealed class Updater
         try
         {
             if (!Directory.Exists(Folder)) return;
-            var self = Environment.ProcessPath ?? "";
+            var self = System.Windows.Forms.Application.ExecutablePath;
             // Running the new copy from this folder would mean deleting our own exe and its
             // siblings mid-swap, so cleanup waits for the next start from elsewhere.
             if (self.StartsWith(Folder, StringComparison.OrdinalIgnoreCase)) return;
