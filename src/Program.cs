@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace HowsMyDay.Desktop;
 
@@ -10,6 +12,22 @@ internal static class Program
     // from the installed one; --updated and --show are what it hands to the installed copy.
     [STAThread]
     private static void Main(string[] args)
+    {
+        // The exe carries its libraries (see the project file), so that the downloaded copy runs
+        // on its own in the update folder.
+        AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+        {
+            using var lib = typeof(Program).Assembly.GetManifestResourceStream("lib/" + new AssemblyName(e.Name).Name + ".dll");
+            if (lib == null) return null;
+            var bytes = new byte[lib.Length];
+            lib.Read(bytes, 0, bytes.Length);
+            return Assembly.Load(bytes);
+        };
+        Start(args);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]   // compiled only once the libraries can be found
+    private static void Start(string[] args)
     {
         if (args.Contains("--update")) { HandOver(args.Contains("--show")); return; }
 
@@ -31,7 +49,12 @@ internal static class Program
         Updater.CleanUp();
         Application.EnableVisualStyles();
         var updated = args.Contains("--updated");
-        Application.Run(new MainForm(args.Contains("--tray") || (updated && !args.Contains("--show")), firstRun, updated));
+        var main = new MainForm(args.Contains("--tray") || (updated && !args.Contains("--show")), firstRun, updated);
+        // Not Application.Run(main): Mono's message loop spins, and starves the timers, when its
+        // main form is never shown, as in the --tray start. The loop ends with the window.
+        main.FormClosed += (_, _) => Application.ExitThread();
+        main.Show();
+        Application.Run();
     }
 
     /// <summary>

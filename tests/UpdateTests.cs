@@ -104,29 +104,31 @@ public class UpdateTests
     });
 
     [Fact]
-    public void TheDownloadedCopyStartedWithUpdateReplacesTheInstalledExeAndStartsIt()
+    public void TheDownloadedCopyTakesOverFromTheInstalledOne_WhichSaysItWasUpdated() => Run(async () =>
     {
+        // The installed copy: this build, self-contained, in a folder of its own.
         var installed = Path.Combine(Path.GetTempPath(), "hmd-installed-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(installed);
-        foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Newer)!)) File.Copy(f, Path.Combine(installed, Path.GetFileName(f)));
+        foreach (var f in new[] { "HowsMyDay.exe", "HowsMyDay.exe.config", "libwin32.so" })
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f), Path.Combine(installed, f));
         var exe = Path.Combine(installed, "HowsMyDay.exe");
-        File.Copy(typeof(Updater).Assembly.Location, exe, true);
-        new DesktopSettings { Url = "http://127.0.0.1:9", Bar = false, InstalledPath = exe }.Save();
+        using var site = Offering();
+        var u = Fresh(site, auto: true);
+        new DesktopSettings { Url = site.Url, Bar = false, InstalledPath = exe }.Save();
         var log = Path.Combine(DesktopSettings.Dir, "log.txt");
         var before = File.Exists(log) ? File.ReadAllText(log).Length : 0;
-
-        Process.Start(new ProcessStartInfo("mono", $"\"{Newer}\" --update") { UseShellExecute = false })!.WaitForExit(60_000);
         try
         {
-            Assert.Equal("2026.3.0.0", FileVersionInfo.GetVersionInfo(exe).FileVersion);
-            var end = DateTime.Now.AddSeconds(30);
-            while (!File.ReadAllText(log).Substring(before).Contains("main: starting") && DateTime.Now < end) Thread.Sleep(200);
-            Assert.Contains("main: starting", File.ReadAllText(log).Substring(before));
+            await u.Check(false);
+            Assert.True(u.Apply(false));
+            await Until(() => FileVersionInfo.GetVersionInfo(exe).FileVersion == "2026.3.0.0", "the installed exe replaced", 60);
+            await Until(() => File.ReadAllText(log).Substring(before).Contains("main: starting"), "the installed copy started", 60);
+            await Until(() => !File.Exists(u.ReadyFile), "the downloaded file cleaned up", 30);
         }
         finally
         {
             foreach (var p in Process.GetProcesses())
                 try { if (File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(installed)) p.Kill(); } catch { }
         }
-    }
+    });
 }
