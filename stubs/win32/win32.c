@@ -1,7 +1,7 @@
 /* Stand-in for the user32 and gdi32 calls of src/Native.cs, for Mono on Linux (see README).
  * Nothing here reaches a window system: a hot key is accepted but never fires, there is no
  * foreground window, capture, message and foreground calls are accepted, SetWindowPos reports
- * that it cannot restack, and CreateRoundRectRgn returns a libgdiplus region, which is what
+ * that it cannot place a window, and CreateRoundRectRgn returns a libgdiplus region, which is what
  * Mono's Region.FromHrgn takes an HRGN to be. */
 #include <stdint.h>
 
