@@ -127,13 +127,16 @@ sealed class Updater
             string h; using (var fs = File.OpenRead(file)) using (var sha = SHA256.Create()) h = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
             if (!h.Equals(l.sha256, StringComparison.OrdinalIgnoreCase)) return false;
             var info = FileVersionInfo.GetVersionInfo(file);
-            // The file version must equal the advertised one exactly, so a build that merely
-            // hashes right but reports another version is refused.
+            // The file version must equal the advertised one, so a build that merely hashes right
+            // but reports another version is refused. Missing parts count as 0: the exe says
+            // 2026.3.0.0 where the site may say 2026.3.0.
             return (info.OriginalFilename?.StartsWith("HowsMyDay", StringComparison.OrdinalIgnoreCase) ?? false)
-                && Version.TryParse(info.FileVersion, out var fv) && fv == v;
+                && Version.TryParse(info.FileVersion, out var fv) && Full(fv) == Full(v);
         }
         catch { return false; }
     }
+
+    static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     // Starts the new copy with --update; the caller closes the forms afterwards.
     public bool Apply(bool show)

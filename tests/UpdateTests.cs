@@ -30,14 +30,18 @@ public class UpdateTests
     [Fact]
     public void ANewerBuildIsDownloadedCheckedAndReady() => Run(async () =>
     {
-        using var site = Offering();
-        var u = Fresh(site, auto: true);
-        var ready = false;
-        u.ReadyToApply += () => ready = true;
-        await u.Check(false);
-        Assert.Equal((Updater.Phase.Ready, 100, true), (u.State, u.Progress, ready));
-        Assert.Equal(Path.Combine(Updater.Folder, "HowsMyDay-2026.3.0.0.exe"), u.ReadyFile);
-        Assert.Equal(File.ReadAllBytes(Newer), File.ReadAllBytes(u.ReadyFile!));
+        // The exe's file version has four parts; a site may advertise the same version in three.
+        foreach (var version in new[] { "2026.3.0.0", "2026.3.0" })
+        {
+            using var site = Offering(version: version);
+            var u = Fresh(site, auto: true);
+            var ready = false;
+            u.ReadyToApply += () => ready = true;
+            await u.Check(false);
+            Assert.Equal((Updater.Phase.Ready, 100, true), (u.State, u.Progress, ready));
+            Assert.Equal(Path.Combine(Updater.Folder, "HowsMyDay-" + version + ".exe"), u.ReadyFile);
+            Assert.Equal(File.ReadAllBytes(Newer), File.ReadAllBytes(u.ReadyFile!));
+        }
     });
 
     [Fact]
