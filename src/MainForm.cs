@@ -198,7 +198,7 @@ internal sealed class MainForm : Form
         Padding = new Padding(max ? 0 : S(Edge));
         // CreateRoundRectRgn leaves out the right and bottom edge of the rectangle, hence the +1.
         // A maximised window has no region, so its corners stay square.
-        Region = max ? null : Region.FromHrgn(Native.CreateRoundRectRgn(0, 0, Width + 1, Height + 1, S(36), S(36)));
+        Region = max ? null : Native.ToRegion(Native.CreateRoundRectRgn(0, 0, Width + 1, Height + 1, S(36), S(36)));
     }
     /// <summary>
     /// Scales a 96-dpi length to the screen's dpi (Mono's WinForms has no Control.DeviceDpi).

@@ -32,6 +32,15 @@ internal static class Native
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
+    /// <summary>The Region of a GDI region, which is then deleted: Region.FromHrgn copies it and
+    /// leaves the handle to its caller.</summary>
+    public static Region ToRegion(IntPtr hrgn)
+    {
+        var region = Region.FromHrgn(hrgn);
+        region.ReleaseHrgn(hrgn);
+        return region;
+    }
+
     [StructLayout(LayoutKind.Sequential)]
     private struct Rect { public int Left, Top, Right, Bottom; }
 
