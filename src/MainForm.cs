@@ -222,8 +222,10 @@ internal sealed class MainForm : Form
                 break;
             case "max":
                 // Setting this before maximising keeps the maximised window inside the working
-                // area of the monitor the window is on.
-                MaximizedBounds = Screen.FromHandle(Handle).WorkingArea;   // not over the taskbar
+                // area of the monitor the window is on. Windows places it from that monitor's
+                // corner, so the working area is given relative to the monitor.
+                var screen = Screen.FromHandle(Handle);
+                MaximizedBounds = new Rectangle(screen.WorkingArea.Location - (Size)screen.Bounds.Location, screen.WorkingArea.Size);   // not over the taskbar
                 WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
                 break;
             case "min": WindowState = FormWindowState.Minimized; break;
