@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -58,7 +59,7 @@ sealed class Updater
         try
         {
             Set(Phase.Checking);
-            var l = await http.GetFromJsonAsync2<Latest>(settings.Url + "/api/desktop/latest");
+            var l = await http.GetFromJsonAsync<Latest>(settings.Url + "/api/desktop/latest");
             LastCheck = DateTime.Now;
             if (l is null || !l.available || l.version is null || !Version.TryParse(l.version, out var v) || v <= Current)
             { Found = null; Set(Phase.UpToDate); return; }
@@ -192,14 +193,4 @@ sealed class Updater
 
     public sealed record Latest(bool available, string? version, string? label, long size, string? sha256, string? url, string? notes);
     public enum Phase { Idle, Checking, UpToDate, Available, Downloading, Ready, Failed }
-}
-
-static class HttpJson
-{
-    public static async Task<T?> GetFromJsonAsync2<T>(this HttpClient http, string url)
-    {
-        using var res = await http.GetAsync(url);
-        res.EnsureSuccessStatusCode();
-        return JsonSerializer.Deserialize<T>(await res.Content.ReadAsStringAsync(), new JsonSerializerOptions(JsonSerializerDefaults.Web));
-    }
 }
