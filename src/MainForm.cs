@@ -448,7 +448,7 @@ internal sealed class MainForm : Form
         {
             bar.PausedForFullScreen = false;
             bar.Show();
-            bar.Refresh2();
+            bar.RefreshPage();
         }
         else bar.Hide();
     }
@@ -536,7 +536,7 @@ internal sealed class MainForm : Form
     {
         reminders.Dirty = true;
         _ = FetchReminders();
-        bar.Refresh2();
+        bar.RefreshPage();
     }
 
     public void Snooze(Reminders.Item item, int minutes)
