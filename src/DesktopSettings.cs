@@ -83,7 +83,7 @@ internal sealed class DesktopSettings
     private static Task<CoreWebView2Environment>? environment;
 
     /// <summary>The browser environment, created once and shared by the main window and the bar.</summary>
-    public static Task<CoreWebView2Environment> Environment2() =>
+    public static Task<CoreWebView2Environment> BrowserEnvironment() =>
         environment ??= CoreWebView2Environment.CreateAsync(null, Path.Combine(Dir, "WebView2"));
 
     /// <summary>Turns off what a browser shows and an app shouldn't.</summary>

@@ -322,7 +322,7 @@ internal sealed class MainForm : Form
         try
         {
             DesktopSettings.Log("main: starting, site " + settings.Url);
-            var env = await DesktopSettings.Environment2();
+            var env = await DesktopSettings.BrowserEnvironment();
             await web.EnsureCoreWebView2Async(env);
             DesktopSettings.Log("main: browser ready");
             var core = web.CoreWebView2!;
