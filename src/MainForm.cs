@@ -294,7 +294,7 @@ internal sealed class MainForm : Form
         DesktopSettings.Log("main: offline");
         web.CoreWebView2.NavigateToString(DesktopSettings.OfflinePage(false));
         (retryTimer ??= new System.Windows.Forms.Timer { Interval = 8000 }).Tick -= RetryTick;
-        retryTimer!.Tick += RetryTick;
+        retryTimer.Tick += RetryTick;
         retryTimer.Start();
     }
     private async void RetryTick(object? s, EventArgs e)
@@ -368,7 +368,7 @@ internal sealed class MainForm : Form
                 if (!a.IsAvailable || !offline) return;
                 // NetworkAvailabilityChanged is raised on a worker thread, so the retry is moved
                 // onto the UI thread.
-                BeginInvoke(new Action(() => RetryTick(null, EventArgs.Empty)));
+                BeginInvoke(() => RetryTick(null, EventArgs.Empty));
             };
             if (await DesktopSettings.SiteReachable(settings.Url)) core.Navigate(settings.Url + "/start");
             else ShowOffline();
@@ -417,10 +417,8 @@ internal sealed class MainForm : Form
         var times = new ToolStripMenuItem("Good-morning time");
         foreach (var time in new[] { "06:00", "07:00", "08:00", "09:00", "10:00" })
         {
-            var t = time;
-            // The loop value is copied into t so each menu item keeps its own time. Picking a time
-            // also turns the note on.
-            times.DropDownItems.Add(t, null, (_, _) => { settings.ReminderTime = t; settings.Reminder = true; settings.Save(); morning.Text = $"Good-morning note ({t})"; morning.Checked = true; });
+            // Picking a time also turns the note on.
+            times.DropDownItems.Add(time, null, (_, _) => { settings.ReminderTime = time; settings.Reminder = true; settings.Save(); morning.Text = $"Good-morning note ({time})"; morning.Checked = true; });
         }
         menu.Items.Add(times);
         var full = new ToolStripMenuItem("Hide the bar during full-screen apps") { Checked = settings.HideBarInFullScreen, CheckOnClick = true };
@@ -502,7 +500,7 @@ internal sealed class MainForm : Form
         // source never reaches new Uri.
         var onSite = here.StartsWith(settings.Url) && !new[] { "/panchang", "/festival", "/calendar", "/download" }.Any(p => new Uri(here).AbsolutePath.StartsWith(p));
         if (inPlace && onSite)
-            await web.CoreWebView2.ExecuteScriptAsync($"history.pushState(null,''," + JsonSerializer.Serialize(path) + ");dispatchEvent(new PopStateEvent('popstate'));scrollTo(0,0)");
+            await web.CoreWebView2.ExecuteScriptAsync("history.pushState(null,''," + JsonSerializer.Serialize(path) + ");dispatchEvent(new PopStateEvent('popstate'));scrollTo(0,0)");
         else web.CoreWebView2.Navigate(settings.Url + path);
     }
 

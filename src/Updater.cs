@@ -163,7 +163,7 @@ sealed class Updater
         try
         {
             if (!Directory.Exists(Folder)) return;
-            var self = System.Windows.Forms.Application.ExecutablePath;
+            var self = Application.ExecutablePath;
             // Running the new copy from this folder would mean deleting our own exe and its
             // siblings mid-swap, so cleanup waits for the next start from elsewhere.
             if (self.StartsWith(Folder, StringComparison.OrdinalIgnoreCase)) return;
