@@ -487,7 +487,7 @@ internal sealed class MainForm : Form
     public async void ShowPath(string path)
     {
         // Something else is wanted now, so an opened bar is folded back to one line.
-        if (bar.Visible) bar.SetOpen(false, true);   // back to the one-line bar once something else is wanted
+        if (bar.Visible) bar.SetOpen(false, true);
         ShowMain();
         if (web.CoreWebView2 == null) return;
         // Absolute links open in the default browser rather than inside the app.
